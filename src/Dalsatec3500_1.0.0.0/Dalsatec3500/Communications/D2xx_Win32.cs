@@ -667,6 +667,14 @@ namespace ZalriNor
 
                 return outbyte;
             }
+        //the bytes stay in unmanaged memory, for the FT_PROGRAM_DATA that points at them
+        private unsafe byte* StringToBytePtr(string InString)
+        {
+            byte[] InBytes = StringToByteArray(InString);
+            IntPtr Ptr = Marshal.AllocHGlobal(InBytes.Length);
+            Marshal.Copy(InBytes, 0, Ptr, InBytes.Length);
+            return (byte*)Ptr;
+        }
         private void StringToByteArray(string InString, ref byte[] OutBytes)
         {
             byte[] buff;
