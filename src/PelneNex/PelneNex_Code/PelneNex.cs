@@ -32,7 +32,7 @@ namespace ZalriNor
         
         public int IsDeviceAvailable(int SerialNumber)
         {
-            return (int) PM.IsDeviceAvailable(SerialNumber.ToString());
+            return (int) PM.IsDeviceAvailable(SerialNumber.ToString("0000000"));
         }
 
         public string SendString(string Command)
