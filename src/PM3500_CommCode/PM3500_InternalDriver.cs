@@ -281,6 +281,8 @@ namespace ZalriNor
                 {
                     for (index = 0; index < NumDevs; index++)
                     {
+                        for (int j = 0; j < pvArg.Length; j++)
+                            pvArg[j] = 0;
                         fixed (byte
                             * buffer2 = pvArg)
                         {

@@ -32,6 +32,8 @@ namespace PelneNex.Tests
             other.Close();
             Assert.Equal(1, meter.IsDeviceAvailable(1234));
             Assert.Equal(-1, meter.IsDeviceAvailable(7654321));
+            //listed after a longer description
+            Assert.Equal(CommBase.PortStatus.available, new PM3500_InternalDriver().IsDeviceAvailable("USB <-> Serial", false));
         }
 
         [Fact]
