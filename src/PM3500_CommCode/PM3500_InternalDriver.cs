@@ -267,6 +267,7 @@ namespace ZalriNor
 
             DevicesListedByNumber.Clear();
             DevicesListedByName.Clear();
+            DevicesListedByLocation.Clear();
             buffer = &NumDevs;
             I = FT_ListDevices(buffer, null, FT_LIST_NUMBER_ONLY);
 
@@ -290,10 +291,12 @@ namespace ZalriNor
                             {
                                 //required in order to retrieve device location information 
                                 I = FT_ListDevices(index, ref Location, dwListDescFlags);
+                                if (I == FT_STATUS.FT_OK)
+                                    DevicesListedByLocation.Add(Location);
                             }
                             else
                                 I = FT_ListDevices(index, buffer2, dwListDescFlags);
-                            if (I == FT_STATUS.FT_OK)
+                            if (I == FT_STATUS.FT_OK && dwListDescFlags != (FT_LIST_BY_INDEX | FT_OPEN_BY_LOCATION))
                             {
                                 string strVal, strTrimmed;
                                 System.Text.ASCIIEncoding ascii = new System.Text.ASCIIEncoding();

@@ -1,7 +1,8 @@
 /* Stand-in for FTDI's D2XX driver (FTD2XX.dll) and the meters behind it: not FTDI's code, only
  * the FT_* calls that PelneNex makes. Its devices come from the environment, read once:
  *   FTD2XX_DEVICES="0001234=3500 Power Meter;0000042=USB <-> Serial"   (serial=description)
- * Each device is a loopback plug: what is written is read back, and a break reads back as 0x00.
+ * A device's location is its place in that list, from 1. Each device is a loopback plug: what
+ * is written is read back, and a break reads back as 0x00.
  * Built into libFTD2XX.so, which Mono loads for [DllImport("FTD2XX.dll")]. */
 #include <errno.h>
 #include <pthread.h>
@@ -20,6 +21,7 @@ enum { FT_OK = 0, FT_DEVICE_NOT_FOUND = 2, FT_INVALID_PARAMETER = 6 };
 #define FT_LIST_BY_INDEX 0x40000000u
 #define FT_OPEN_BY_SERIAL_NUMBER 1u
 #define FT_OPEN_BY_DESCRIPTION 2u
+#define FT_OPEN_BY_LOCATION 4u
 #define SETBREAK 8u
 
 typedef struct { DWORD ReadIntervalTimeout, ReadTotalTimeoutMultiplier, ReadTotalTimeoutConstant,
@@ -93,7 +95,10 @@ int FT_ListDevices(void *pvArg1, void *pvArg2, DWORD dwFlags)
     if (index >= device_count)
         return FT_DEVICE_NOT_FOUND;
     device *d = &devices[index];
-    strcpy(pvArg2, dwFlags & FT_OPEN_BY_DESCRIPTION ? d->description : d->serial);
+    if (dwFlags & FT_OPEN_BY_LOCATION)
+        *(DWORD *)pvArg2 = index + 1;
+    else
+        strcpy(pvArg2, dwFlags & FT_OPEN_BY_DESCRIPTION ? d->description : d->serial);
     return FT_OK;
 }
 

@@ -37,6 +37,15 @@ namespace PelneNex.Tests
         }
 
         [Fact]
+        public void ListDevicesByLocationListsLocationsOnly()
+        {
+            D2XXAccess devices = new D2XXAccess();
+            devices.ListDevicesByLocation();
+            Assert.Equal(new object[] { 1u, 2u, 3u, 4u }, devices.DevicesListedByLocation.ToArray());
+            Assert.Empty(devices.DevicesListedByName);
+        }
+
+        [Fact]
         public void SendStringReturnsEachCommandsReply()
         {
             PMInterface meter = new ZalriNor.PelneNex();
