@@ -277,25 +277,25 @@ namespace ZalriNor
         public void SetPnp(bool PnP)
         {
             if (PnP)
-                E2Safe.PnP = (UInt16)1;
+                E2Safe.PnP = 1;
             else
-                E2Safe.PnP = (UInt16)0;
+                E2Safe.PnP = 0;
         }
 
         public void SetSelfPowered(bool SP)
         {
             if (SP)
-                E2Safe.SelfPowered = (UInt16)1;
+                E2Safe.SelfPowered = 1;
             else
-                E2Safe.SelfPowered = (UInt16)0;
+                E2Safe.SelfPowered = 0;
         }
 
         public void SetRemoteWakeup(bool RW)
         {
             if (RW)
-                E2Safe.RemoteWakeup = (byte)1;
+                E2Safe.RemoteWakeup = 1;
             else
-                E2Safe.RemoteWakeup = (byte)0;
+                E2Safe.RemoteWakeup = 0;
         }
 
         public void SetRev4(bool Rev4)
@@ -661,9 +661,9 @@ namespace ZalriNor
                 byte[] outbyte = new byte[buff.Length + 1];
 
                 for (int i = 0; i < buff.Length; i++)
-                    outbyte[i] = (byte)buff[i];
+                    outbyte[i] = buff[i];
 
-                outbyte[buff.Length] = (byte)0;
+                outbyte[buff.Length] = 0;
 
                 return outbyte;
             }
@@ -686,9 +686,9 @@ namespace ZalriNor
             int i = 0;
 
             for (; i < buffSize; i++)
-                OutBytes[i] = (byte)buff[i];
+                OutBytes[i] = buff[i];
 
-            OutBytes[i] = (byte)0;
+            OutBytes[i] = 0;
         }
         #endregion
 

@@ -377,7 +377,7 @@ namespace ZalriNor
 
     public class PM3500_InternalDriver : CommBase
     {
-        static byte lclGoodCalValue = (byte)255;
+        static byte lclGoodCalValue = 255;
 
         public byte GoodCalValue
         {
