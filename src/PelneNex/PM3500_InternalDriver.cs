@@ -234,26 +234,22 @@ namespace ZalriNor
         public bool ListDevicesByNumber()
         {
             dwListDescFlags = FT_LIST_ALL;
-            bool ret = ListUnopenDevices();
-            return ret;
+            return ListUnopenDevices();
         }
         public bool ListDevicesBySerialNumber()
         {
             dwListDescFlags = FT_LIST_BY_INDEX | FT_OPEN_BY_SERIAL_NUMBER;
-            bool ret = ListUnopenDevices();
-            return ret;
+            return ListUnopenDevices();
         }
         public bool ListDevicesByDescription()
         {
             dwListDescFlags = FT_LIST_BY_INDEX | FT_OPEN_BY_DESCRIPTION;
-            bool ret = ListUnopenDevices();
-            return ret;
+            return ListUnopenDevices();
         }
         public bool ListDevicesByLocation()
         {
             dwListDescFlags = FT_LIST_BY_INDEX | FT_OPEN_BY_LOCATION;
-            bool ret = ListUnopenDevices();
-            return ret;
+            return ListUnopenDevices();
         }
 
         unsafe private bool ListUnopenDevices()
@@ -357,11 +353,10 @@ namespace ZalriNor
         private string FormatDescriptor(byte[] ByteArray)
         {
             string strCntrlChrs = "\0";
-            string strVal, strTrimmed;
+            string strVal;
             System.Text.ASCIIEncoding ascii = new System.Text.ASCIIEncoding();
             strVal = ascii.GetString(ByteArray, 0, ByteArray.Length);
-            strTrimmed = strVal.Trim(strCntrlChrs.ToCharArray());
-            return strTrimmed;
+            return strVal.Trim(strCntrlChrs.ToCharArray());
         }
 
         private void AddToDeviceList(byte [] bArray)
@@ -525,7 +520,6 @@ namespace ZalriNor
             int LclWaitTime = 60000; //3500 moves are slow!
 
             WaitThread = Thread.CurrentThread;
-            string myString = WaitThread.Name;
             while (true)
             {
                 bool ret = WaitARE.WaitOne(LclWaitTime, false);
