@@ -455,26 +455,18 @@ namespace ZalriNor
             byte[] descBuffer = new byte[64];
             byte[] serialNumBuffer = new byte[64];
 
-            byte junkByte;
-
             fixed (byte* mptr = &manBuffer[0])
             fixed (byte* iptr = &manIdBuffer[0])
             fixed (byte* dptr = &descBuffer[0])
             fixed (byte* sptr = &serialNumBuffer[0])
             {
-                junkByte = *iptr;
-
                 E2Data.Manufacturer = mptr;
                 E2Data.ManufacturerId = iptr;
-                junkByte = *E2Data.ManufacturerId;
                 E2Data.Description = dptr;
                 E2Data.SerialNumber = sptr;
                 FT_returnVal = FT_EE_Read(hPort, ref E2Data);
-          
-                junkByte = *E2Data.ManufacturerId;
 
                 E2Safe = ConvertProgramStructToSafe(E2Data);
-                junkByte = *E2Data.ManufacturerId;
             }
 
             if (FT_returnVal == FT_STATUS.FT_OK)
@@ -495,11 +487,8 @@ namespace ZalriNor
             byte[] descBuffer = new byte[64];
             byte[] serialNumBuffer = new byte[64];
            
-            byte junkByte;
-
             StringToByteArray(E2Safe.Manufacturer, ref manBuffer);
             StringToByteArray(E2Safe.ManufacturerId, ref manIdBuffer);
-            junkByte = manIdBuffer[0];
             StringToByteArray(E2Safe.Description, ref descBuffer);
        
             StringToByteArray(E2Safe.SerialNumber, ref serialNumBuffer);
@@ -513,14 +502,10 @@ namespace ZalriNor
             {
                 E2Data.Manufacturer = mptr;
                 E2Data.ManufacturerId = iptr;
-                junkByte = *iptr;
-                junkByte = *E2Data.ManufacturerId;
              
                 E2Data.Description = dptr;
                 E2Data.SerialNumber = sptr;
                 status = FT_EE_Program(hPort, ref E2Data);
-      
-                junkByte = *E2Data.ManufacturerId;
             }
 
             if (status == FT_STATUS.FT_OK)
@@ -539,7 +524,7 @@ namespace ZalriNor
         #region ================ PRIVATE FUNCTIONS ================
         private unsafe FT_PROGRAM_DATA_SAFE ConvertProgramStructToSafe(FT_PROGRAM_DATA UnsafeData)
         {
-            FT_PROGRAM_DATA_SAFE SafeData = new FT_PROGRAM_DATA_SAFE()
+            return new FT_PROGRAM_DATA_SAFE()
             {
                 VendorId = UnsafeData.VendorId,
                 ProductId = UnsafeData.ProductId,
@@ -563,8 +548,6 @@ namespace ZalriNor
 
                 SerialNumber = BytePtrToString(UnsafeData.SerialNumber)
             };
-
-            return SafeData;
         }
 
 
@@ -579,8 +562,7 @@ namespace ZalriNor
            {
                InputStr.Append((char)InString[i]);
            }
-           string OutString = InputStr.ToString();
-           return OutString;
+           return InputStr.ToString();
         }
         private unsafe string BytePtrToString(byte* InString)
        {
@@ -593,15 +575,11 @@ namespace ZalriNor
              InputStr.Append((char)(*cptr));
               cptr++;
            }
-           string OutString = InputStr.ToString();
-           return OutString;
+           return InputStr.ToString();
        }
        private unsafe FT_PROGRAM_DATA ConvertProgramStructToUnsafe_Old(FT_PROGRAM_DATA_SAFE SafeData)
        {
-
-           FT_PROGRAM_DATA UnsafeData;
-
-           UnsafeData = new FT_PROGRAM_DATA()
+           return new FT_PROGRAM_DATA()
            {
                VendorId = SafeData.VendorId,
                ProductId = SafeData.ProductId,
@@ -623,15 +601,10 @@ namespace ZalriNor
                Description = StringToBytePtr(SafeData.Description),
                SerialNumber = StringToBytePtr(SafeData.SerialNumber)
            };
-
-           return UnsafeData;
        }
         private FT_PROGRAM_DATA ConvertProgramStructToUnsafe(FT_PROGRAM_DATA_SAFE SafeData)
         {
-
-            FT_PROGRAM_DATA UnsafeData;
-
-            UnsafeData = new FT_PROGRAM_DATA()
+            return new FT_PROGRAM_DATA()
             {
                 VendorId = SafeData.VendorId,
                 ProductId = SafeData.ProductId,
@@ -648,8 +621,6 @@ namespace ZalriNor
                 USBVersionEnable = SafeData.USBVersionEnable,
                 USBVersion = SafeData.USBVersion
             };
-
-            return UnsafeData;
         }
 
             private byte[] StringToByteArray(string InString)
