@@ -254,7 +254,7 @@ namespace ZalriNor
 
         unsafe private bool ListUnopenDevices()
         {
-            FT_STATUS I = FT_STATUS.FT_OTHER_ERROR;
+            FT_STATUS ftStatus = FT_STATUS.FT_OTHER_ERROR;
             uint NumDevs, index;
             uint Location = 0;
             byte[] pvArg = new byte[64];
@@ -265,9 +265,9 @@ namespace ZalriNor
             DevicesListedByName.Clear();
             DevicesListedByLocation.Clear();
             buffer = &NumDevs;
-            I = FT_ListDevices(buffer, null, FT_LIST_NUMBER_ONLY);
+            ftStatus = FT_ListDevices(buffer, null, FT_LIST_NUMBER_ONLY);
 
-            if (I == FT_STATUS.FT_OK)
+            if (ftStatus == FT_STATUS.FT_OK)
             {
                 if (dwListDescFlags == FT_LIST_ALL)
                 {
@@ -286,13 +286,13 @@ namespace ZalriNor
                             if (dwListDescFlags == (FT_LIST_BY_INDEX | FT_OPEN_BY_LOCATION))
                             {
                                 //required in order to retrieve device location information 
-                                I = FT_ListDevices(index, ref Location, dwListDescFlags);
-                                if (I == FT_STATUS.FT_OK)
+                                ftStatus = FT_ListDevices(index, ref Location, dwListDescFlags);
+                                if (ftStatus == FT_STATUS.FT_OK)
                                     DevicesListedByLocation.Add(Location);
                             }
                             else
-                                I = FT_ListDevices(index, buffer2, dwListDescFlags);
-                            if (I == FT_STATUS.FT_OK && dwListDescFlags != (FT_LIST_BY_INDEX | FT_OPEN_BY_LOCATION))
+                                ftStatus = FT_ListDevices(index, buffer2, dwListDescFlags);
+                            if (ftStatus == FT_STATUS.FT_OK && dwListDescFlags != (FT_LIST_BY_INDEX | FT_OPEN_BY_LOCATION))
                             {
                                 string strVal, strTrimmed;
                                 System.Text.ASCIIEncoding ascii = new System.Text.ASCIIEncoding();
@@ -309,7 +309,7 @@ namespace ZalriNor
 
         public unsafe bool ListProgrammedAndUnprogrammedDevices()
         {
-            FT_STATUS I = FT_STATUS.FT_OTHER_ERROR;
+            FT_STATUS ftStatus = FT_STATUS.FT_OTHER_ERROR;
             uint NumDevs, i;
             byte[] pvArg = new byte[64]; //Called this way to avoid exception
             MasterDeviceList.Clear();
@@ -317,8 +317,8 @@ namespace ZalriNor
             void * buffer;
             buffer = &NumDevs;
             //Need to do a basic list first get NumDevs
-            I = FT_ListDevices(buffer, null, FT_LIST_NUMBER_ONLY);
-            if (I == FT_STATUS.FT_OK)
+            ftStatus = FT_ListDevices(buffer, null, FT_LIST_NUMBER_ONLY);
+            if (ftStatus == FT_STATUS.FT_OK)
             {
                 for (i = 0; i < NumDevs; i++)
                 {
@@ -327,8 +327,8 @@ namespace ZalriNor
                     fixed (byte * buffer2 = pvArg)
                     {
                         dwListDescFlags = FT_LIST_BY_INDEX | FT_OPEN_BY_DESCRIPTION;
-                        I = FT_ListDevices(i, buffer2, dwListDescFlags);
-                        if (I == FT_STATUS.FT_OK)
+                        ftStatus = FT_ListDevices(i, buffer2, dwListDescFlags);
+                        if (ftStatus == FT_STATUS.FT_OK)
                         {
                             string desc = FormatDescriptor(pvArg);
 
@@ -336,8 +336,8 @@ namespace ZalriNor
                             {
                                 for (int j = 0; j < pvArg.Length; j++)
                                     pvArg[j] = 0;
-                                I = FT_ListDevices(i, buffer2, FT_LIST_BY_INDEX | FT_OPEN_BY_SERIAL_NUMBER);
-                                if (I == FT_STATUS.FT_OK)
+                                ftStatus = FT_ListDevices(i, buffer2, FT_LIST_BY_INDEX | FT_OPEN_BY_SERIAL_NUMBER);
+                                if (ftStatus == FT_STATUS.FT_OK)
                                 {
                                     string strOutput = FormatDescriptor(pvArg);
                                     MasterDeviceList.Add(strOutput);
