@@ -280,8 +280,7 @@ namespace ZalriNor
                     {
                         for (int j = 0; j < pvArg.Length; j++)
                             pvArg[j] = 0;
-                        fixed (byte
-                            * buffer2 = pvArg)
+                        fixed (byte * buffer2 = pvArg)
                         {
                             if (dwListDescFlags == (FT_LIST_BY_INDEX | FT_OPEN_BY_LOCATION))
                             {
