@@ -125,7 +125,7 @@ namespace ZalriNor
         unsafe private static extern FT_STATUS FT_Write(
             uint ftHandle,
             void * lpBuffer,
-            uint dwBytesToRead,
+            uint dwBytesToWrite,
             ref uint lpdwBytesWritten);
         [DllImport("FTD2XX.dll")]
         private static extern FT_STATUS FT_SetBaudRate(
