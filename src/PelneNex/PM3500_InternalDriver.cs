@@ -259,7 +259,6 @@ namespace ZalriNor
             uint Location = 0;
             byte[] pvArg = new byte[64];
             void * buffer;
-            string strCntrlChrs = "\0";
 
             DevicesListedByNumber.Clear();
             DevicesListedByName.Clear();
@@ -290,14 +289,10 @@ namespace ZalriNor
                                     DevicesListedByLocation.Add(Location);
                             }
                             else
-                                ftStatus = FT_ListDevices(index, buffer2, dwListDescFlags);
-                            if (ftStatus == FT_STATUS.FT_OK && dwListDescFlags != (FT_LIST_BY_INDEX | FT_OPEN_BY_LOCATION))
                             {
-                                string strVal, strTrimmed;
-                                System.Text.ASCIIEncoding ascii = new System.Text.ASCIIEncoding();
-                                strVal = ascii.GetString(pvArg, 0, pvArg.Length);
-                                strTrimmed = strVal.Trim(strCntrlChrs.ToCharArray());
-                                DevicesListedByName.Add(strTrimmed);
+                                ftStatus = FT_ListDevices(index, buffer2, dwListDescFlags);
+                                if (ftStatus == FT_STATUS.FT_OK)
+                                    DevicesListedByName.Add(FormatDescriptor(pvArg));
                             }
                         }
                     }
